@@ -32,7 +32,7 @@ while ((line = Console.ReadLine()) != null)
             case "screen":
                 Console.Write(Engine.ScreenText.Length > 0 ? Engine.ScreenText : "(nothing drawn)\n");
                 Console.WriteLine("recorder: " + host.RecorderValues());
-                Console.WriteLine(FormattableString.Invariant($"output peak: {host.OutputPeak:0.###}"));
+                Console.WriteLine(FormattableString.Invariant($"output peak: {host.OutputPeak:0.####}"));
                 host.OutputPeak = 0f;
                 break;
             default: Console.WriteLine("unknown command: " + w[0]); break;
