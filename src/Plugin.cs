@@ -137,15 +137,14 @@ namespace MicGate
         {
             if (!RecorderAlive() || pVoiceDetection == null || pThreshold == null) return;
 
-            bool haveOrig = origSaved;
-            bool origVD = (bool)pVoiceDetection.GetValue(recorder, null);
-            float origTh = (float)pThreshold.GetValue(recorder, null);
+            bool nowVD = (bool)pVoiceDetection.GetValue(recorder, null);
+            float nowTh = (float)pThreshold.GetValue(recorder, null);
             // The originals are captured only on the first apply after a recorder is found, before
             // anything is written, so RestoreOriginal puts back the game's values and not our own.
-            if (!haveOrig)
+            if (!origSaved)
             {
-                origVoiceDetection = origVD;
-                origThreshold = origTh;
+                origVoiceDetection = nowVD;
+                origThreshold = nowTh;
                 // Falls back to 500 ms when the delay property is missing or not an int, so
                 // origDelay always holds a number for the gate-off case.
                 origDelay = pDelay != null && pDelay.GetValue(recorder, null) is int ? (int)pDelay.GetValue(recorder, null) : 500;
@@ -159,11 +158,11 @@ namespace MicGate
             // The slider is in dB but the recorder takes a linear amplitude: -40 dB becomes
             // 10^(-40/20) = 0.01, and -10 dB becomes about 0.316.
             float wantTh = gateEnabled.Value ? DbToAmp(thresholdDb.Value) : origThreshold;
-            if (origVD != wantVD) pVoiceDetection.SetValue(recorder, wantVD, null);
+            if (nowVD != wantVD) pVoiceDetection.SetValue(recorder, wantVD, null);
             // Skips the write when the current threshold is within 1% of the wanted amplitude, so
             // a value the recorder rounds slightly is not rewritten every half second. Example:
             // -40 dB gives 0.01, so anything from 0.0099 to 0.0101 is left alone.
-            if (Mathf.Abs(origTh - wantTh) > wantTh * 0.01f) pThreshold.SetValue(recorder, wantTh, null);
+            if (Mathf.Abs(nowTh - wantTh) > wantTh * 0.01f) pThreshold.SetValue(recorder, wantTh, null);
             if (pDelay != null && pDelay.GetValue(recorder, null) is int nowDelay)
             {
                 int wantDelay = gateEnabled.Value ? releaseMs.Value : origDelay;
