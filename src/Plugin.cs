@@ -116,8 +116,7 @@ namespace MicGate
             {
                 // Prefers a recorder that is currently recording; if none is, the first one found
                 // is kept.
-                bool rec = pRecording != null && pRecording.GetValue(o, null) is bool && (bool)pRecording.GetValue(o, null);
-                if (rec) { best = o; break; }
+                if (pRecording != null && pRecording.GetValue(o, null) is bool rec && rec) { best = o; break; }
             }
             recorder = best;
             // A newly found recorder may hold different values, so the originals are captured
@@ -147,7 +146,7 @@ namespace MicGate
                 origThreshold = nowTh;
                 // Falls back to 500 ms when the delay property is missing or not an int, so
                 // origDelay always holds a number for the gate-off case.
-                origDelay = pDelay != null && pDelay.GetValue(recorder, null) is int ? (int)pDelay.GetValue(recorder, null) : 500;
+                origDelay = pDelay != null && pDelay.GetValue(recorder, null) is int delay ? delay : 500;
                 origSaved = true;
                 Log.LogInfo("Ursprüngliche Werte: VoiceDetection=" + origVoiceDetection + ", Threshold=" + origThreshold + ", DelayMs=" + origDelay);
             }
@@ -455,7 +454,7 @@ namespace MicGate
 
             // release delay
             GUI.Label(new Rect(15f, 154f, 360f, 20f), "Release delay: " + releaseMs.Value.ToString() + " ms" + (pDelay == null ? "  (not supported)" : ""));
-            float dSlider = GUI.HorizontalSlider(new Rect(15f, 180f, 360f, 18f), (float)releaseMs.Value, MinDelay, MaxDelay);
+            float dSlider = GUI.HorizontalSlider(new Rect(15f, 180f, 360f, 18f), releaseMs.Value, MinDelay, MaxDelay);
             // The delay slider snaps to 10 ms steps; 247 becomes 250.
             SetDelay(Mathf.RoundToInt(dSlider / 10f) * 10);
 
