@@ -330,14 +330,14 @@ namespace MicGate
 
         bool EnsureTap()
         {
-            object vv = GetLocalVoice();
-            if (vv == null) { testError = "No active voice yet (is the microphone recording?)"; return false; }
+            object voice = GetLocalVoice();
+            if (voice == null) { testError = "No active voice yet (is the microphone recording?)"; return false; }
             // The tap is reinstalled only when the voice object has changed, so the same voice
             // never gets a second processor.
-            if (tap != null && tappedVoice == vv) return true;
+            if (tap != null && tappedVoice == voice) return true;
 
-            var addPP = vv.GetType().GetMethod("AddPostProcessor", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            if (addPP == null) { testError = "Test not supported (no AddPostProcessor on " + vv.GetType().Name + ")"; Log.LogWarning(testError); return false; }
+            var addPP = voice.GetType().GetMethod("AddPostProcessor", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            if (addPP == null) { testError = "Test not supported (no AddPostProcessor on " + voice.GetType().Name + ")"; Log.LogWarning(testError); return false; }
             var ppParams = addPP.GetParameters();
             // AddPostProcessor is expected to take one array of processors; its element type
             // decides between a float and a short tap.
@@ -352,8 +352,8 @@ namespace MicGate
             }
 
             object info = null;
-            var pInfo = vv.GetType().GetProperty("Info", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            if (pInfo != null) { try { info = pInfo.GetValue(vv, null); } catch { } }
+            var pInfo = voice.GetType().GetProperty("Info", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            if (pInfo != null) { try { info = pInfo.GetValue(voice, null); } catch { } }
             // Without stream info the playback assumes 24000 Hz mono.
             int sr = ReadInt(info, "SamplingRate", 24000);
             int ch = ReadInt(info, "Channels", 1);
@@ -368,9 +368,9 @@ namespace MicGate
 
             var arr = Array.CreateInstance(elem, 1);
             arr.SetValue(inst, 0);
-            addPP.Invoke(vv, new object[] { arr });
-            tappedVoice = vv;
-            Log.LogInfo("Mikrofon-Test: Abgriff installiert (" + vv.GetType().Name + ", " + sr + " Hz, " + ch + " Kanal/Kanäle, " + elem.Name + ").");
+            addPP.Invoke(voice, new object[] { arr });
+            tappedVoice = voice;
+            Log.LogInfo("Mikrofon-Test: Abgriff installiert (" + voice.GetType().Name + ", " + sr + " Hz, " + ch + " Kanal/Kanäle, " + elem.Name + ").");
             return true;
         }
 
@@ -439,11 +439,11 @@ namespace MicGate
             DrawRect(bar, new Color(0.12f, 0.12f, 0.12f, 1f));
             // Green only means the level is at or above the threshold; the actual sending state is
             // shown in the text line below.
-            bool would = levelDb >= thresholdDb.Value;
+            bool aboveThreshold = levelDb >= thresholdDb.Value;
             // Levels are drawn on the slider's -80..-10 range, so anything below -80 dB shows an
             // empty bar and anything above -10 dB a full one.
             float f = Mathf.InverseLerp(MinDb, MaxDb, levelDb);
-            DrawRect(new Rect(bar.x, bar.y, bar.width * f, bar.height), would ? new Color(0.25f, 0.85f, 0.4f, 1f) : new Color(0.55f, 0.55f, 0.55f, 1f));
+            DrawRect(new Rect(bar.x, bar.y, bar.width * f, bar.height), aboveThreshold ? new Color(0.25f, 0.85f, 0.4f, 1f) : new Color(0.55f, 0.55f, 0.55f, 1f));
             // threshold marker
             float tx = Mathf.InverseLerp(MinDb, MaxDb, thresholdDb.Value);
             DrawRect(new Rect(bar.x + bar.width * tx - 1f, bar.y - 3f, 3f, bar.height + 6f), new Color(1f, 0.8f, 0.1f, 1f));
@@ -496,8 +496,8 @@ namespace MicGate
                 }
             }
             sb.AppendLine("Pegel jetzt: " + levelDb.ToString("0.0") + " dB");
-            var vv = GetLocalVoice();
-            sb.AppendLine("LocalVoice-Typ: " + (vv != null ? vv.GetType().FullName : "(keine)"));
+            var voice = GetLocalVoice();
+            sb.AppendLine("LocalVoice-Typ: " + (voice != null ? voice.GetType().FullName : "(keine)"));
 
             sb.AppendLine();
             sb.AppendLine("== Typen mit Voice / Recorder / Microphone / Speaker / Menu im Namen ==");
@@ -526,7 +526,7 @@ namespace MicGate
             DumpType(sb, AccessTools.TypeByName("Photon.Voice.Unity.Recorder"));
             DumpType(sb, AccessTools.TypeByName("Photon.Voice.LevelMeter"));
             DumpType(sb, AccessTools.TypeByName("Photon.Voice.PUN.PhotonVoiceNetwork"));
-            if (vv != null) DumpType(sb, vv.GetType());
+            if (voice != null) DumpType(sb, voice.GetType());
 
             string file = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "MicGate_dump.txt");
             System.IO.File.WriteAllText(file, sb.ToString());
