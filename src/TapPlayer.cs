@@ -130,13 +130,13 @@ namespace MicGate
                 double step = (double)sourceRate / outRate;
                 // Reserve is a tenth of a second of source audio, e.g. 2400 samples at 24000 Hz,
                 // before playback starts or resumes.
-                int buffered = sourceRate / 10;
+                int reserve = sourceRate / 10;
                 for (int f = 0; f < frames; f++)
                 {
                     float s = 0;
                     // Wait until we have a little to read, so a gap plays as silence
                     // for an instant instead of as a click when the data catches up.
-                    if (!playing && writePos - readPos >= buffered) playing = true;
+                    if (!playing && writePos - readPos >= reserve) playing = true;
 
                     if (playing)
                     {
