@@ -434,7 +434,7 @@ namespace MicGate
             float slider = GUI.HorizontalSlider(new Rect(15f, 76f, 360f, 18f), thresholdDb.Value, MinDb, MaxDb);
             SetThreshold(slider);
 
-            // bigger bars with the threshold drawn inside them
+            // level bar with the threshold drawn inside it
             Rect bar = new Rect(15f, 104f, 360f, 18f);
             DrawRect(bar, new Color(0.12f, 0.12f, 0.12f, 1f));
             // Green only means the level is at or above the threshold; the actual sending state is
